@@ -610,4 +610,221 @@ static class ReleaseInfo {
     public const string Key =
         "<RSAKeyValue><Modulus>voKorTS//TDqQdPLlBgi9fxkRCiNjeBMI8Z98ZmsKEG0wE5DEKdR+k7GF7T3Mldb0+8CCjsGSFy1qcAoR0KC93HOIfypI3ZpwHB+rR4xtoFeQde7V+OhPx8bprqyf2MUSNjqvC8Cz/8NHNxGLS9pwBuEOP1FhpKzr5RNT5JbIYUc1JTksEk0oT4I8aOzSCaghCrj+f//y+IxD0714m+DGrcaz9HXKingPyxo9M0ySBFsMKjD50j7GMYACp8alxGeWNRKX/EBnxh/Zl61Lg3gF9yblEgyD3zMrAyjY8fgQUG6LENTSftpC+AsX7PHuWsqxyDBDB80BJEpyktCoq6PIUbt0ZEaaHMzkCcZ2AkiVu5aJMsswvUa6+v5xCILZTK/lCMMNAjyN9jZc8vsrfCZdLjMde5tKS9IG9xDwt7dwQoWAvzpq7+6YLrQ4ToG6U/EsM+GZJKMGjJTit31Jci4+VYLPcwa3k6LYcMTk2QbO1MCijND4g3XMc8y8KHbwNsx</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 }
+
+/// <summary>
+/// Lays the downloaded archives out as a client and keeps every path the updater touches ordinary.
+/// A client holds soltemex.exe and the patch files at its root, the base resources in resources\
+/// and the receipt .fufu-release.
+/// </summary>
+static class InstallPayload {
+    /// <summary>
+    /// A patch path must stay inside the client: no ':' and no empty, "." or ".." segment between
+    /// '/' and '\', which also refuses every rooted path, and no character the file system forbids
+    /// in a name.
+    /// </summary>
+    internal static bool IsPatch(string name) {
+        if (string.IsNullOrEmpty(name) || name.IndexOf(':') >= 0) return false;
+        foreach (var part in name.Split('/', '\\'))
+            if (part.Length == 0 || part == "." || part == ".." || part.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) return false;
+        return true;
+    }
+
+    /// <summary>
+    /// Throws when the path exists and is a link or junction, so no write is redirected elsewhere.
+    /// A missing path passes.
+    /// </summary>
+    internal static void EnsureOrdinary(string path) {
+        if ((File.Exists(path) || Directory.Exists(path)) && (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0)
+            throw new IOException("不支持链接或连接点：" + path);
+    }
+
+    /// <summary>
+    /// Returns the full path without a trailing separator. An empty entry, a drive or file-system
+    /// root (the cache lies beside the folder, so it needs a parent), a file and a link are refused.
+    /// </summary>
+    internal static string CheckPath(string root) {
+        if (string.IsNullOrWhiteSpace(root)) throw new IOException("请选择安装目录。");
+        var full = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        if (full == Path.GetPathRoot(full + Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
+            throw new IOException("不能安装到磁盘根目录，请选择其中的文件夹。");
+        if (File.Exists(full)) throw new IOException("安装位置是一个文件，请选择文件夹。");
+        EnsureOrdinary(full);
+        return full;
+    }
+
+    internal static bool HasResources(string root) {
+        var resources = Path.Combine(root, "resources");
+        return Directory.Exists(resources) && Directory.GetFileSystemEntries(resources).Length > 0;
+    }
+
+    internal static bool Ready(string root) { return HasResources(root) && File.Exists(Path.Combine(root, "soltemex.exe")); }
+
+    /// <summary>
+    /// Unpacks with the downloaded 7z.exe (7z.dll lies beside it): the resource archive first on a
+    /// fresh install, then app.7z. The result must be a ready client whose patch matches the
+    /// manifest before the receipt is written.
+    /// </summary>
+    internal static void Apply(string root, string cache, bool fresh, Action<string> status, UpdateManifest manifest) {
+        Directory.CreateDirectory(root);
+        foreach (var archive in fresh ? new[] { UpdateManifest.Resources, "app.7z" } : new[] { "app.7z" }) {
+            status("正在解压 " + archive);
+            var start = new ProcessStartInfo(Path.Combine(cache, "7z.exe"), "x -y \"-o" + root + "\" \"" + Path.Combine(cache, archive) + "\"") {
+                UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = cache };
+            using (var unpack = Process.Start(start)) {
+                unpack.WaitForExit();
+                if (unpack.ExitCode != 0) throw new IOException("解压 " + archive + " 失败，错误码 " + unpack.ExitCode + "。");
+            }
+        }
+        if (!Ready(root) || !manifest.VerifyPatch(root)) throw new InvalidDataException("安装后的游戏文件与版本清单不符。");
+        var receipt = Path.Combine(root, ".fufu-release");
+        EnsureOrdinary(receipt);
+        File.WriteAllText(receipt, manifest.ReceiptText);
+    }
+
+    /// <summary>
+    /// Writes an Internet Shortcut that opens the exe, a form that needs no COM.
+    /// </summary>
+    internal static void CreateDesktopShortcut(string exe) {
+        var link = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "第一国度.url");
+        EnsureOrdinary(link);
+        File.WriteAllText(link, "[InternetShortcut]\r\nURL=" + new Uri(exe).AbsoluteUri + "\r\nIconFile=" + exe + "\r\nIconIndex=0\r\n");
+    }
+}
+
+/// <summary>
+/// The game process and the install folder, which is kept under HKCU because the restart after a
+/// self-update passes only the hidden folder's name.
+/// </summary>
+static class GamePaths {
+    const string Key = "Software\\WeldaNix";
+    internal static bool Running() {
+        var found = Process.GetProcessesByName("soltemex");
+        foreach (var process in found) process.Dispose();
+        return found.Length > 0;
+    }
+
+    internal static string Root {
+        get { using (var key = Registry.CurrentUser.OpenSubKey(Key)) return key == null ? "" : key.GetValue("Root") as string ?? ""; }
+        set { using (var key = Registry.CurrentUser.CreateSubKey(Key)) key.SetValue("Root", value); }
+    }
+}
+
+/// <summary>
+/// The launcher window. 更新 and 开始游戏 run Work on a background thread, every callback reaches
+/// the window through BeginInvoke, and 取消 or closing the window cancels the running action.
+/// </summary>
+sealed class LauncherForm : Form {
+    readonly TextBox folder = new TextBox { Left = 12, Top = 14, Width = 420 };
+    readonly Button browse = new Button { Text = "浏览…", Left = 440, Top = 12, Width = 100 };
+    readonly Button update = new Button { Text = "更新", Left = 12, Top = 48, Width = 100 };
+    readonly Button play = new Button { Text = "开始游戏", Left = 120, Top = 48, Width = 100 };
+    readonly Button cancel = new Button { Text = "取消", Left = 228, Top = 48, Width = 100, Enabled = false };
+    readonly Label state = new Label { Left = 12, Top = 86, Width = 528, Height = 36, Text = "请选择安装目录，然后更新或开始游戏。" };
+    readonly ProgressBar bar = new ProgressBar { Left = 12, Top = 126, Width = 528, Maximum = 1000 };
+    readonly Label speed = new Label { Left = 12, Top = 158, Width = 528 };
+    CancellationTokenSource work;
+
+    internal LauncherForm(bool playNow) {
+        Text = "FufuPC";
+        ClientSize = new System.Drawing.Size(552, 184);
+        FormBorderStyle = FormBorderStyle.FixedSingle;
+        MaximizeBox = false;
+        Controls.AddRange(new Control[] { folder, browse, update, play, cancel, state, bar, speed });
+        folder.Text = GamePaths.Root;
+        browse.Click += delegate {
+            using (var dialog = new FolderBrowserDialog { SelectedPath = folder.Text })
+                if (dialog.ShowDialog(this) == DialogResult.OK) folder.Text = dialog.SelectedPath;
+        };
+        update.Click += delegate { Act(false); };
+        play.Click += delegate { Act(true); };
+        cancel.Click += delegate { work.Cancel(); };
+        FormClosing += delegate { if (work != null) work.Cancel(); };
+        if (playNow) Shown += delegate { Act(true); };
+    }
+
+    /// <summary>
+    /// Starts one action; the controls stay locked until it ends, and a failure ends in the status
+    /// line.
+    /// </summary>
+    void Act(bool start) {
+        work = new CancellationTokenSource();
+        var token = work.Token;
+        string root = folder.Text;
+        Busy(true);
+        new Thread(delegate() {
+            try { Work(root, start, token); }
+            catch (OperationCanceledException) { Say("已取消。"); }
+            catch (Exception error) { Say(error.Message); }
+            finally { Post(delegate { work.Dispose(); work = null; Busy(false); }); }
+        }) { IsBackground = true }.Start();
+    }
+
+    /// <summary>
+    /// Checks and remembers the folder, checks the manifest, hands over to a newer launcher, installs
+    /// or patches the client and, with start, runs the game from its folder.
+    /// </summary>
+    internal void Work(string root, bool start, CancellationToken token) {
+        root = InstallPayload.CheckPath(root);
+        GamePaths.Root = root;
+        var online = new OnlineUpdate(Say, Show, token);
+        var manifest = online.Check();
+        // The new launcher sets this event from ReplaceLauncher and then waits for this process to
+        // exit, so the window closes once it is set.
+        using (var ready = new EventWaitHandle(false, EventResetMode.ManualReset, "Local\\FufuReady-" + Process.GetCurrentProcess().Id)) {
+            if (online.SelfUpdate(manifest, start)) {
+                Say("正在更新启动器");
+                WaitHandle.WaitAny(new[] { ready, token.WaitHandle });
+                token.ThrowIfCancellationRequested();
+                Post(Close);
+                return;
+            }
+        }
+        if (!InstallPayload.HasResources(root) && !online.ResourceAvailable(manifest.Get(UpdateManifest.Resources)))
+            throw new IOException("游戏资源尚未发布，请稍后再试。");
+        online.Install(manifest, root);
+        if (!start) return;
+        Say("正在启动游戏");
+        Process.Start(new ProcessStartInfo(Path.Combine(root, "soltemex.exe")) { UseShellExecute = false, WorkingDirectory = root }).Dispose();
+    }
+
+    void Busy(bool on) {
+        folder.Enabled = browse.Enabled = update.Enabled = play.Enabled = !on;
+        cancel.Enabled = on;
+    }
+
+    void Say(string text) { Post(delegate { state.Text = text; }); }
+
+    void Show(long amount, long full, double rate) {
+        Post(delegate {
+            bar.Value = full > 0 ? (int)(amount * 1000 / full) : 0;
+            speed.Text = string.Format("{0:F1} / {1:F1} MB    {2:F1} MB/s", amount / 1048576.0, full / 1048576.0, rate / 1048576.0);
+        });
+    }
+
+    /// <summary>
+    /// A window that is already closed drops the call.
+    /// </summary>
+    void Post(MethodInvoker action) {
+        try { BeginInvoke(action); } catch (InvalidOperationException) { }
+    }
+}
+
+static class Program {
+    /// <summary>
+    /// -replace PID [-play] runs in the downloaded launcher and hands over to it. -updated NAME
+    /// [-play] runs in the replaced launcher: it removes the hidden folder and opens the window.
+    /// </summary>
+    [STAThread]
+    static void Main(string[] args) {
+        Application.EnableVisualStyles();
+        bool play = args.Length > 2 && args[2] == "-play";
+        if (args.Length > 1 && args[0] == "-replace") {
+            try { OnlineUpdate.ReplaceLauncher(int.Parse(args[1]), play); }
+            catch (Exception error) { MessageBox.Show(error.Message, "FufuPC", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+            return;
+        }
+        if (args.Length > 1 && args[0] == "-updated") OnlineUpdate.CleanupLauncher(args[1]);
+        Application.Run(new LauncherForm(play && args[0] == "-updated"));
+    }
+}
 }
