@@ -170,8 +170,8 @@ sealed class UpdateManifest {
 }
 
 sealed class OnlineUpdate {
-    const string Pin = "63a5a82a85121189c778bc5149926430ae4900f2222a11d8e57e3152fbca2eb3";
-    static readonly string[] Hosts = { "203.0.113.10:443" };
+    static readonly string Pin = Environment.GetEnvironmentVariable("FUFU_UPDATE_PIN") ?? "63a5a82a85121189c778bc5149926430ae4900f2222a11d8e57e3152fbca2eb3";
+    static readonly string[] Hosts = (Environment.GetEnvironmentVariable("FUFU_UPDATE_HOSTS") ?? "203.0.113.10:443").Split(',');
     readonly Action<string> status;
     readonly Action<long, long, double> progress;
     readonly CancellationToken token;
@@ -607,7 +607,7 @@ sealed class OnlineUpdate {
 /// </summary>
 static class ReleaseInfo {
     public const long Build = 2026121401L;
-    public const string Key =
+    public static readonly string Key = Environment.GetEnvironmentVariable("FUFU_UPDATE_KEY") ??
         "<RSAKeyValue><Modulus>voKorTS//TDqQdPLlBgi9fxkRCiNjeBMI8Z98ZmsKEG0wE5DEKdR+k7GF7T3Mldb0+8CCjsGSFy1qcAoR0KC93HOIfypI3ZpwHB+rR4xtoFeQde7V+OhPx8bprqyf2MUSNjqvC8Cz/8NHNxGLS9pwBuEOP1FhpKzr5RNT5JbIYUc1JTksEk0oT4I8aOzSCaghCrj+f//y+IxD0714m+DGrcaz9HXKingPyxo9M0ySBFsMKjD50j7GMYACp8alxGeWNRKX/EBnxh/Zl61Lg3gF9yblEgyD3zMrAyjY8fgQUG6LENTSftpC+AsX7PHuWsqxyDBDB80BJEpyktCoq6PIUbt0ZEaaHMzkCcZ2AkiVu5aJMsswvUa6+v5xCILZTK/lCMMNAjyN9jZc8vsrfCZdLjMde5tKS9IG9xDwt7dwQoWAvzpq7+6YLrQ4ToG6U/EsM+GZJKMGjJTit31Jci4+VYLPcwa3k6LYcMTk2QbO1MCijND4g3XMc8y8KHbwNsx</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 }
 
@@ -781,7 +781,7 @@ sealed class LauncherForm : Form {
         }
         if (!InstallPayload.HasResources(root) && !online.ResourceAvailable(manifest.Get(UpdateManifest.Resources)))
             throw new IOException("游戏资源尚未发布，请稍后再试。");
-        online.Install(manifest, root);
+        if (online.Install(manifest, root)) Say("游戏已更新。");
         if (!start) return;
         Say("正在启动游戏");
         Process.Start(new ProcessStartInfo(Path.Combine(root, "soltemex.exe")) { UseShellExecute = false, WorkingDirectory = root }).Dispose();
@@ -790,6 +790,7 @@ sealed class LauncherForm : Form {
     void Busy(bool on) {
         folder.Enabled = browse.Enabled = update.Enabled = play.Enabled = !on;
         cancel.Enabled = on;
+        if (on) { bar.Value = 0; speed.Text = ""; }
     }
 
     void Say(string text) { Post(delegate { state.Text = text; }); }
