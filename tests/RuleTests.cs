@@ -6,8 +6,10 @@ using Xunit;
 
 namespace WeldaNix {
 /// <summary>
-/// The path rules every job rests on; none of them needs the update server.
+/// The path and space rules every job rests on. They need no server, but share its collection,
+/// which sets the settings before OnlineUpdate is first used.
 /// </summary>
+[Collection("release")]
 public class RuleTests : IDisposable {
     readonly string temp = Path.Combine(Path.GetTempPath(), "fufu-rules-" + Guid.NewGuid().ToString("N"));
 
@@ -34,7 +36,7 @@ public class RuleTests : IDisposable {
     [Fact]
     public void LinksAreRefused() {
         var link = Path.Combine(temp, "link");
-        Process.Start("ln", "-s \"" + Path.GetTempPath() + "\" \"" + link + "\"").WaitForExit();
+        Process.Start("ln", "-s \"" + temp + "\" \"" + link + "\"").WaitForExit();
         InstallPayload.EnsureOrdinary(Path.Combine(temp, "missing"));
         InstallPayload.EnsureOrdinary(temp);
         Assert.Throws<IOException>(() => InstallPayload.EnsureOrdinary(link));
@@ -48,6 +50,16 @@ public class RuleTests : IDisposable {
         File.WriteAllText(Path.Combine(root, "notes.txt"), "");
         var error = Assert.Throws<IOException>(() => new OnlineUpdate(s => { }, (a, b, c) => { }, CancellationToken.None).Install(null, root));
         Assert.Contains("空目录", error.Message);
+    }
+
+    [Fact]
+    public void NeedCountsTheResourceBytesStillMissing() {
+        var root = Path.Combine(temp, "game");
+        var part = Path.Combine(OnlineUpdate.CacheFor(root), UpdateManifest.Resources + ".part");
+        Directory.CreateDirectory(Path.GetDirectoryName(part));
+        File.WriteAllBytes(part, new byte[4000]);
+        Assert.Equal(37580963840L + 6000, OnlineUpdate.Need(root, 10000));
+        Assert.Equal(37580963840L, OnlineUpdate.Need(root, 3000));
     }
 }
 }
