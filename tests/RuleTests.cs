@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Xunit;
@@ -36,7 +35,7 @@ public class RuleTests : IDisposable {
     [Fact]
     public void LinksAreRefused() {
         var link = Path.Combine(temp, "link");
-        Process.Start("ln", "-s \"" + temp + "\" \"" + link + "\"").WaitForExit();
+        Release.Run("ln", "-s \"" + temp + "\" \"" + link + "\"");
         InstallPayload.EnsureOrdinary(Path.Combine(temp, "missing"));
         InstallPayload.EnsureOrdinary(temp);
         Assert.Throws<IOException>(() => InstallPayload.EnsureOrdinary(link));
